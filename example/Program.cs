@@ -1,7 +1,6 @@
 // Plays the host's part: starts the plug-in with the local settings folder given as the first
 // argument, then reads windows as "program<TAB>title" lines and prints the document name for each.
 using System;
-using System.IO;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins.Documents;
 using Plugins.CustomTitle;
