@@ -90,14 +90,18 @@ namespace Plugins.CustomTitle
 
 		private void DirectoryChangeWatcher_Changed(object sender, FileSystemEventArgs e)
 		{
+			bool changed;
 			lock (_syncRoot)
 			{
 				// The null check drops events that arrive after Stop; the path check drops files
 				// of the same name in other subfolders.
-				if (_directoryChangeWatcher != null && string.Compare(e.FullPath, _path, StringComparison.InvariantCultureIgnoreCase) == 0)
-				{
-					OnChanged();
-				}
+				changed = _directoryChangeWatcher != null && string.Compare(e.FullPath, _path, StringComparison.InvariantCultureIgnoreCase) == 0;
+			}
+			// Raised outside the lock, so a handler that takes its own lock can't deadlock with
+			// a Stop called under that lock.
+			if (changed)
+			{
+				OnChanged();
 			}
 		}
 

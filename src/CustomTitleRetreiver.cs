@@ -68,7 +68,17 @@ namespace Plugins.CustomTitle
                     var rule = Rules.FirstOrDefault(r => string.Equals(application.ProcessName, r.ApplicationName, StringComparison.InvariantCultureIgnoreCase));
                     if (rule != null)
                     {
-                        var m = Regex.Match(application.WindowTitle, rule.RegexRule);
+                        Match m;
+                        try
+                        {
+                            m = Regex.Match(application.WindowTitle, rule.RegexRule);
+                        }
+                        catch (ArgumentException e)
+                        {
+                            // A malformed pattern gives no document.
+                            ApplicationLog.WriteError(e);
+                            return null;
+                        }
                         // A pattern with no capture group never yields a document.
                         if (m.Success && m.Groups.Count >= 2)
                         {

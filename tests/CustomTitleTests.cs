@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins.Documents;
 using Plugins.CustomTitle;
@@ -41,13 +42,15 @@ namespace Plugins.CustomTitle.Tests
                 "Editor\t(.*) - Editor",
                 "editor\t(.*)",
                 "groups\t(\\d*)\\|(.*)\\|",
-                "nogroup\t.*"), out _);
+                "nogroup\t.*",
+                "bad\t(unclosed"), out _);
 
             Assert.Null(retreiver.GetDocument(Window("#comment", "a")));
             Assert.Equal("a.cs", retreiver.GetDocument(Window("EDITOR", "a.cs - Editor")).DocumentName);
             Assert.Null(retreiver.GetDocument(Window("editor", "no match")));
             Assert.Equal("b.cs", retreiver.GetDocument(Window("groups", "|  b.cs |")).DocumentName);
             Assert.Null(retreiver.GetDocument(Window("nogroup", "a")));
+            Assert.Null(retreiver.GetDocument(Window("bad", "a")));
             Assert.Null(retreiver.GetDocument(Window("browser", "a")));
             Assert.Null(Start(null, out _).GetDocument(Window("editor", "a - Editor")));
         }
@@ -101,6 +104,25 @@ namespace Plugins.CustomTitle.Tests
             Thread.Sleep(1000);
 
             Assert.Equal("a", retreiver.GetDocument(window).DocumentName);
+        }
+
+        [Fact]
+        public void WatcherStopsWhileItsChangeIsHandled()
+        {
+            Start(null, out var rulesPath);
+            var watcher = new CustomTitleFileWatcher(rulesPath);
+            var handling = new ManualResetEventSlim();
+            var handlerLock = new object();
+            watcher.Changed += (s, e) => { handling.Set(); lock (handlerLock) { } };
+            watcher.Start();
+
+            // Like the retriever's Dispose, stop the watcher while holding the lock its handler needs.
+            lock (handlerLock)
+            {
+                File.WriteAllText(rulesPath, "notepad\t(.*)");
+                Assert.True(handling.Wait(TimeSpan.FromSeconds(10)), "no change was raised");
+                Assert.True(Task.Run(watcher.Stop).Wait(TimeSpan.FromSeconds(5)), "Stop waited for the handler");
+            }
         }
 
         public void Dispose()
